@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace BrataRen
+{
+    public partial class App : Application
+    {
+    }
+}
