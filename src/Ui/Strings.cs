@@ -113,7 +113,6 @@ namespace BrataRen.Ui
         /// </summary>
         public static string Error(UpdateError kind, string[] args)
         {
-            args = args ?? new string[0];
             switch (kind)
             {
                 case UpdateError.NoConnection:
@@ -136,7 +135,7 @@ namespace BrataRen.Ui
                     return Format("Espaço insuficiente em {0}: são necessários {1} MB e há {2} MB livres.",
                         "Not enough space on {0}: {1} MB needed, {2} MB free.",
                         "No hay espacio suficiente en {0}: se necesitan {1} MB y hay {2} MB libres.",
-                        Arg(args, 0), Mb(Arg(args, 1)), Mb(Arg(args, 2)));
+                        args[0], Mb(long.Parse(args[1], CultureInfo.InvariantCulture)), Mb(long.Parse(args[2], CultureInfo.InvariantCulture)));
                 case UpdateError.ConnectionLost:
                     return Pick("A conexão caiu durante o download. Verifique sua internet.",
                         "The connection dropped during the download. Check your internet connection.",
@@ -200,23 +199,9 @@ namespace BrataRen.Ui
             return string.Format(CultureInfo.InvariantCulture, Pick(pt, en, es), values);
         }
 
-        private static string Arg(string[] args, int index)
-        {
-            return index < args.Length ? args[index] : "";
-        }
-
         private static string Mb(long bytes)
         {
             return (bytes / BytesPerMb).ToString(CultureInfo.InvariantCulture);
-        }
-
-        /// <summary>
-        /// Invariant integer bytes, as GameUpdater passes them; unreadable text gives 0.
-        /// </summary>
-        private static string Mb(string bytes)
-        {
-            long.TryParse(bytes, NumberStyles.Integer, CultureInfo.InvariantCulture, out long value);
-            return Mb(value);
         }
     }
 }

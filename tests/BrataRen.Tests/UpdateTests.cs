@@ -46,6 +46,12 @@ namespace BrataRen.Tests
 
                 Assert.True(game.Run().Ok);
                 Assert.False(game.Downloaded);
+
+                // Mesmo tamanho, outra data: o cache de hash nao pode confirmar.
+                File.WriteAllText(game.PathOf("data_pak/base.pak"), "BASE");
+                File.SetLastWriteTimeUtc(game.PathOf("data_pak/base.pak"), System.DateTime.UtcNow.AddMinutes(1));
+                Assert.True(game.Run().Ok);
+                Assert.Equal("base", File.ReadAllText(game.PathOf("data_pak/base.pak")));
             }
         }
 
