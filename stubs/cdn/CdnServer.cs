@@ -169,8 +169,6 @@ namespace BrataRen.Cdn
 
                 long left = length - start;
                 response.ContentLength64 = left;
-                if (request.HttpMethod == "HEAD")
-                    return;
 
                 body.Position = start;
                 Stream output = response.OutputStream;
