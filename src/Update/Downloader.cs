@@ -123,7 +123,7 @@ namespace BrataRen.Update
             }
 
             using (ct.Register(request.Abort))
-            using (HttpWebResponse response = GetResponse(request, url, ct, partPath))
+            using (HttpWebResponse response = GetResponse(request, url, ct, partPath, resumeFrom, onBytes))
             {
                 FileMode fileMode;
                 if (response.StatusCode == HttpStatusCode.PartialContent)
@@ -218,7 +218,8 @@ namespace BrataRen.Update
             return request;
         }
 
-        private static HttpWebResponse GetResponse(HttpWebRequest request, string url, CancellationToken ct, string partPath = null)
+        private static HttpWebResponse GetResponse(HttpWebRequest request, string url, CancellationToken ct, string partPath = null,
+            long resumeFrom = 0, Action<long> onBytes = null)
         {
             try
             {
@@ -235,10 +236,11 @@ namespace BrataRen.Update
                     errorResponse.Dispose();
 
                     // 416: o Range nao bate mais com o arquivo do servidor - descarta o
-                    // parcial e deixa a tentativa seguinte comecar limpa.
+                    // parcial, tira seus bytes da contagem e deixa a tentativa seguinte comecar limpa.
                     if (status == HttpStatusCode.RequestedRangeNotSatisfiable && partPath != null)
                     {
                         File.Delete(partPath);
+                        onBytes(-resumeFrom);
                         throw new DownloadException("HTTP 416 em " + url + " - retomada descartada", true, ex);
                     }
 
