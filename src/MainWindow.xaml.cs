@@ -211,7 +211,7 @@ namespace BrataRen
                     // the game config did not exist before this update:
                     // record the language chosen so far, once
                     if (!hadGameConfig && GameSettings.GameConfigExists(_root))
-                        GameSettings.SaveLanguage(_root, Ui.Strings.Language);
+                        GameSettings.SaveLanguage(_root, Strings.Language);
                     _ready = true;
                     PlayButton.Visibility = Visibility.Visible;
                     return;
@@ -222,9 +222,9 @@ namespace BrataRen
             }
             // on failure the player is asked; only a retry goes on
             while (MessageDialog.Ask(this,
-                       Ui.Strings.Error(result.Error, result.ErrorArgs) + "\n\n" + Ui.Strings.RetryQuestion,
-                       Ui.Strings.Retry,
-                       Ui.Strings.NotNow));
+                       Strings.Error(result.Error, result.ErrorArgs) + "\n\n" + Strings.RetryQuestion,
+                       Strings.Retry,
+                       Strings.NotNow));
         }
 
         private void ShowProgress(UpdateProgress p)
