@@ -92,7 +92,7 @@ namespace BrataRen.Ui
                 {
                     try
                     {
-                        byte[] bytes = Http.GetSmall(url, MaxFeedBytes, ct, true);
+                        byte[] bytes = Http.GetSmall(url, MaxFeedBytes, ct);
                         var serializer = new DataContractJsonSerializer(typeof(FeedData));
                         // The first URL that downloads and parses returns at once; later URLs are
                         // not requested.

@@ -259,8 +259,8 @@ namespace BrataRen.Update
             {
                 // Both reads are capped in size: 4 MB for the manifest and 1024 bytes for its
                 // signature. Any download error becomes NoConnection.
-                manifestBytes = _downloader.GetSmall(manifestUrl, 4 * 1024 * 1024, _ct, true);
-                sigBytes = _downloader.GetSmall(manifestUrl + ".sig", 1024, _ct, true);
+                manifestBytes = _downloader.GetSmall(manifestUrl, 4 * 1024 * 1024, _ct);
+                sigBytes = _downloader.GetSmall(manifestUrl + ".sig", 1024, _ct);
             }
             catch (DownloadException ex)
             {
@@ -476,7 +476,7 @@ namespace BrataRen.Update
             }
             // The hash of the running executable decides, not the recorded version. On a match,
             // the version is recorded and the normal run continues.
-            string currentHash = FileOps.Sha256Hex(_launcherPath, null);
+            string currentHash = FileOps.Sha256Hex(_launcherPath);
             if (currentHash == entry.Sha256)
             {
                 // Ja ta atualizado (caso tipico: o launcher que se reinicia).
@@ -981,7 +981,7 @@ namespace BrataRen.Update
                 }
 
                 // The hash covers the whole partial file, resumed bytes included.
-                string actual = FileOps.Sha256Hex(item.PartPath, null);
+                string actual = FileOps.Sha256Hex(item.PartPath);
                 if (actual != item.Entry.Sha256)
                 {
                     mismatches++;
