@@ -178,8 +178,8 @@ namespace BrataRen.Update
             SaveStates(paksState, filesState);
 
             List<WorkItem> pending = items.Where(i => i.NeedsDownload).ToList();
-            List<string> orphanMaps = FindOrphanMaps(manifest);
-            Log.Write($"{items.Count} arquivo(s) no manifesto, {pending.Count} a baixar, {orphanMaps.Count} orfao(s)");
+            List<string> orphanPaks = FindOrphanPaks(manifest);
+            Log.Write($"{items.Count} arquivo(s) no manifesto, {pending.Count} a baixar, {orphanPaks.Count} orfao(s)");
 
             // When there are files to write, the game must be closed, or the run aborts with
             // GameRunning. When nothing needs downloading, a running game only postpones orphan
@@ -188,13 +188,13 @@ namespace BrataRen.Update
             {
                 EnsureGameNotRunning();
             }
-            else if (orphanMaps.Count > 0 && IsGameRunning(_root))
+            else if (orphanPaks.Count > 0 && IsGameRunning(_root))
             {
                 // Jogo aberto: apagar arquivo que o cliente pode estar usando fica pra proxima.
-                Log.Write($"jogo aberto: {orphanMaps.Count} orfao(s) ficam pra proxima abertura");
-                orphanMaps.Clear();
+                Log.Write($"jogo aberto: {orphanPaks.Count} orfao(s) ficam pra proxima abertura");
+                orphanPaks.Clear();
             }
-            DeleteOrphans(orphanMaps);
+            DeleteOrphans(orphanPaks);
             // Runs before downloading, so only partial files that match no current item are
             // removed, and current ones can resume.
             DeleteStaleParts(items);
@@ -669,7 +669,7 @@ namespace BrataRen.Update
         /// glb.pak monolitico quando ja ha entradas fatiadas, e os paks de UI
         /// aposentados da raiz.
         /// </summary>
-        private List<string> FindOrphanMaps(Manifest manifest)
+        private List<string> FindOrphanPaks(Manifest manifest)
         {
             // Returns full paths. Deletion happens later in Run, and only when the game is not
             // running.
