@@ -465,11 +465,11 @@ namespace BrataRen.Update
             }
             // Metadados via MakeItem: filtro de downgrade e URL segura.
             // Quem manda e o hash do exe em disco.
-            var noFail = new List<string>();
+            var ignoredFailures = new List<string>();
             // Failures from MakeItem go into a throwaway list, so a bad or downgraded launcher
             // entry is simply skipped without marking the run FilesPending.
             WorkItem item = MakeItem(LauncherStateKey, entry, isPak: false, target: _launcherPath,
-                manifestUrl, filesState, noFail);
+                manifestUrl, filesState, ignoredFailures);
             if (item == null)
             {
                 return false;
