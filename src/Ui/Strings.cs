@@ -175,11 +175,11 @@ namespace BrataRen.Ui
         {
             switch (key?.Trim().ToLowerInvariant())
             {
-                case "event": return Pick("Evento", "Event", "Evento");
-                case "maintenance": return Pick("Manutenção", "Maintenance", "Mantenimiento");
-                case "update": return Pick("Atualização", "Update", "Actualización");
-                case "promo": return Pick("Promoção", "Promo", "Promoción");
-                case "urgent": return Pick("Urgente", "Urgent", "Urgente");
+                case NewsCategories.Event: return Pick("Evento", "Event", "Evento");
+                case NewsCategories.Maintenance: return Pick("Manutenção", "Maintenance", "Mantenimiento");
+                case NewsCategories.Update: return Pick("Atualização", "Update", "Actualización");
+                case NewsCategories.Promo: return Pick("Promoção", "Promo", "Promoción");
+                case NewsCategories.Urgent: return Pick("Urgente", "Urgent", "Urgente");
                 default: return null;
             }
         }
